@@ -1,11 +1,8 @@
 using Ats.Foundation.Message;
 using com.adaptiveMQ2.message;
 using RALMETEC.Common.Model.Base;
-using RALMETEC.Common.Model.Settings;
-using RALMETEC.Data.Plugin.Db.BondBase;
 using RALMETEC.Data.Plugin.Model.Base;
 using RALMETEC.Data.Plugin.Model.CRM;
-using RALMETEC.Frame.Core.Data;
 using RALMETEC.Frame.Utils;
 using System;
 using System.Linq;
