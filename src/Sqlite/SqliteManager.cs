@@ -767,7 +767,6 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllBondsSql, conn);
-                cmd.ExecuteReader();
                 new SQLiteDataAdapter(cmd).Fill(dst);
             }
             catch (Exception ex)
