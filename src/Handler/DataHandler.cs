@@ -1788,7 +1788,7 @@ namespace RALMETEC.Data.Plugin.Handler
             lock (dt.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%2,%' and (Account like '%{0}%' or AccountName like '%{0}%'  or PinYin like '%{0}%') and AccountName <> '{1}'", EscapeLikeValue(matchName), EscapeFilterValue(filterName))).Take(5))
+                    dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%'  or PinYin like '%{0}%') and AccountName <> '{1}'", EscapeLikeValue(matchName), EscapeFilterValue(filterName))).Take(5))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1803,7 +1803,7 @@ namespace RALMETEC.Data.Plugin.Handler
             lock (dt.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%2,%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum))
+                    dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1821,10 +1821,10 @@ namespace RALMETEC.Data.Plugin.Handler
 
             lock (dt.Rows.SyncRoot)
             {
-                var rows = dt.Select(string.Format("Term_ids like '%2,%' and (Account = '{0}' or AccountName = '{0}' or PinYin = '{0}')", EscapeFilterValue(matchName))).Take(resultNum);
+                var rows = dt.Select(string.Format("Term_ids like '%BNC%' and (Account = '{0}' or AccountName = '{0}' or PinYin = '{0}')", EscapeFilterValue(matchName))).Take(resultNum);
                 if (rows.Count() == 0)
                 {
-                    rows = dt.Select(string.Format("Term_ids like '%2,%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum);
+                    rows = dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum);
                 }
 
                 foreach (DataRow dataRow in rows)
@@ -1842,7 +1842,7 @@ namespace RALMETEC.Data.Plugin.Handler
             lock (dt.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%2,%' and AccountName like '%{0}%'", EscapeLikeValue(matchName))).Take(10))
+                    dt.Select(string.Format("Term_ids like '%BNC%' and AccountName like '%{0}%'", EscapeLikeValue(matchName))).Take(10))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1860,7 +1860,7 @@ namespace RALMETEC.Data.Plugin.Handler
             lock (dt.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%2,%' and Account = '{0}'", EscapeFilterValue(account))).Take(1))
+                    dt.Select(string.Format("Term_ids like '%BNC%' and Account = '{0}'", EscapeFilterValue(account))).Take(1))
                 {
                     dataTable.ImportRow(dataRow);
                 }

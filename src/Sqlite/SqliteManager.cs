@@ -678,10 +678,6 @@ namespace RALMETEC.Data.Plugin.Sqlite
                     po.BondModifyDate = GetString(reader, 3);
                     po.Delflag = GetString(reader, 4);
                     po.MaturityDate = GetString(reader, 5);
-                    // RemaingingTime is recomputed rather than read from ordinal 6. At this point
-                    // only fields 0–5 have been set on po, so any inputs SetShowTenor needs must
-                    // be assigned before this line.
-                    po.RemaingingTime = RALMETECHelper.SetShowTenor(po);
                     po.ShortName = GetString(reader, 7);
                     po.ListedMarket = GetString(reader, 8);
                     po.pinYin = GetString(reader, 9);
@@ -692,6 +688,9 @@ namespace RALMETEC.Data.Plugin.Sqlite
                     // decimal? rather than throwing.
                     po.OptionDate = GetDecimal(reader, 13);
                     po.OptionType = GetString(reader, 14);
+                    // RemaingingTime is recomputed rather than read from ordinal 6, once MaturityDate,
+                    // OptionDate and OptionType, which SetShowTenor reads, are set.
+                    po.RemaingingTime = RALMETECHelper.SetShowTenor(po);
                     po.IssueAmount = GetDecimal(reader, 15);
                     po.IssuerRatingCurrent = GetString(reader, 16);
                     po.BondType = GetString(reader, 17);
@@ -728,9 +727,6 @@ namespace RALMETEC.Data.Plugin.Sqlite
                     po.BondModifyDate = GetString(reader, 3);
                     po.Delflag = GetString(reader, 4);
                     po.MaturityDate = GetString(reader, 5);
-                    // Recomputed here as in MatchBonds. Only ordinals 0–5 have been copied onto po
-                    // so far.
-                    po.RemaingingTime = RALMETECHelper.SetShowTenor(po);
                     po.ShortName = GetString(reader, 7);
                     po.ListedMarket = GetString(reader, 8);
                     po.pinYin = GetString(reader, 9);
@@ -739,6 +735,8 @@ namespace RALMETEC.Data.Plugin.Sqlite
                     po.BondSubtype = GetString(reader, 12);
                     po.OptionDate = GetDecimal(reader, 13);
                     po.OptionType = GetString(reader, 14);
+                    // Recomputed here as in MatchBonds.
+                    po.RemaingingTime = RALMETECHelper.SetShowTenor(po);
                     po.IssueAmount = GetDecimal(reader, 15);
                     po.IssuerRatingCurrent = GetString(reader, 16);
                     po.BondType = GetString(reader, 17);
