@@ -41,8 +41,8 @@ namespace RALMETEC.Data.Plugin.Tests
         public void Job12_BusQueriesAnswerOtherPlugins()
         {
             BondsSearchReplyPo bonds = BaseCEDASvr.Instance.SearchBonds(new BondsSearchRequestPo { PageNum = 2, PageSize = 30 });
-            Assert.Equal(32, bonds.Total);
-            Assert.Equal(2, bonds.datas.Count);
+            Assert.Equal(31, bonds.Total);
+            Assert.Single(bonds.datas);
             ValuationReplyPo valuations = BaseCEDASvr.Instance.Valuation(new ValuationRequestPo { bondcode = "250001,250210" });
             Assert.Equal(new[] { "250001", "250210" }, valuations.Datas.Select(v => v.BondCode));
             FunObjectSearchReplyPo objectives = BaseCEDASvr.Instance.SearchFunObjects(new FunObjectSearchRequestPo { PageNum = 1, PageSize = 10, modifyDate = PluginsFixture.T1 });

@@ -23,7 +23,8 @@ namespace RALMETEC.Data.Plugin.Tests
 
     /// <summary>
     /// Loads both plug-ins once through the host stand-in, in a fresh temporary directory, against
-    /// server data written here; waits for the background load and then for the daily sync.
+    /// server data written here; waits for the background load and then for the daily sync, which
+    /// finds a contact added and a bond removed.
     /// </summary>
     public class PluginsFixture
     {
@@ -91,6 +92,8 @@ namespace RALMETEC.Data.Plugin.Tests
             string loadStamp = FundObjectivesStamp();
             contacts.Add(Contact("CT-DAILY", "每日新增", "mrxz", "8", "BNC"));
             Serve("ralmetec.broker.crm.contact.query", contacts);
+            bonds.RemoveAt(bonds.Count - 1);
+            Serve("ralmetec.base.search", bonds);
             WaitFor(() => FundObjectivesStamp() != loadStamp);
         }
 

@@ -85,6 +85,7 @@ namespace RALMETEC.Data.Plugin.Tests
         public void Job7_DailySyncBringsInServerChanges()
         {
             Assert.Contains("CT-DAILY", Keys(fx.Table("CRM_Contact")));
+            Assert.False(DataHandler.Instance.GetAllBondDicByCode().ContainsKey("260024.IB"));
         }
 
         [Fact]
@@ -93,7 +94,7 @@ namespace RALMETEC.Data.Plugin.Tests
             Assert.False(File.Exists("data/ralmetec_2.19.5.db"));
             Assert.True(File.Exists("data/ralmetec_2.20.5.db"));
             List<string> live = Keys(SqliteManager.Instance.GetAllBonds2(), "BondID");
-            Assert.Equal(30, live.Count);
+            Assert.Equal(29, live.Count);
             Assert.Contains("112503001.IB", live);
             Assert.DoesNotContain("250005.IB", live);
         }

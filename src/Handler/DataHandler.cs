@@ -627,12 +627,14 @@ namespace RALMETEC.Data.Plugin.Handler
         }
 
         /// <summary>
-        /// Does not clear bondDicByCode or bondKeyDic. Entries there are replaced as rows are added
-        /// again.
+        /// Clears all three bond maps, so bonds the server no longer has are not kept by code or
+        /// key.
         /// </summary>
         private void ClearDic()
         {
             bondDic.Clear();
+            bondDicByCode.Clear();
+            bondKeyDic.Clear();
             ConstIndex.ClearBondIndex();
         }
 
