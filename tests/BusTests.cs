@@ -1,4 +1,5 @@
 using CEDA.Server;
+using Newtonsoft.Json;
 using RALMETEC.Common.Model.Base;
 using RALMETEC.Data.Plugin.Ceda.Base;
 using RALMETEC.Data.Plugin.Ceda.CRM;
@@ -52,6 +53,7 @@ namespace RALMETEC.Data.Plugin.Tests
             Assert.Equal("BK3", brokers.Datas.Single().Idb_key);
             Assert.Equal(7, CRMCEDASvr.Instance.SearchCRMinst(new CRMRequestParamPo { PageIndex = 1, PageSize = 10 }).Datas.Count);
             Assert.Equal(PluginsFixture.ServerContactCount, CRMCEDASvr.Instance.SearchCRMcontact(new CRMRequestParamPo { PageIndex = 1, PageSize = 1 }).totalSize);
+            Assert.False(JsonConvert.DeserializeObject<BrokerSearchReplyPo>("{}").IsSuccess());
         }
 
         [Fact]

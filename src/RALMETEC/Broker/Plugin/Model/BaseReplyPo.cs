@@ -8,9 +8,8 @@ namespace RALMETEC.Broker.Plugin.Model
 
         public bool IsSuccess()
         {
-            // Only the exact code "0000" counts as success; a null Code throws here rather than
-            // returning false.
-            return Code.Equals("0000");
+            // Only the exact code "0000" counts as success; a null Code is a failure.
+            return "0000".Equals(Code);
         }
     }
 }
