@@ -724,7 +724,7 @@ namespace RALMETEC.Data.Plugin.Handler
                 int maxCount = res.Total;
                 // Switches to a full sync when the server reports IsAll == 0, when no local dates
                 // exist, or when the stored time has expired.
-                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.BondListInfoModifyDate) && string.IsNullOrWhiteSpace(req.BondModifyDate)) || IsAllUpdate(BrokerDataDBTime)))
+                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.BondListInfoModifyDate) && string.IsNullOrWhiteSpace(req.BondModifyDate)) || IsAllUpdate(BondDataDBTime)))
                 {
                     LogHelper.Debug("Start get all bond data.");
                     SyncBond();
