@@ -193,7 +193,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                     // On an empty table, max() yields one NULL row, so the result is a non-null
                     // object whose updatetime is null.
                     SQLiteCommand cmd = new SQLiteCommand(GetContactMaxDateSql, conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     while (reader.HasRows && reader.Read())
                     {
                         up = new CrmContact();
@@ -263,7 +263,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllContactsSql, conn);
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     CrmContact po = new CrmContact();
@@ -340,7 +340,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                 else
                 {
                     SQLiteCommand cmd = new SQLiteCommand(GetInstMaxDateSql, conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     while (reader.HasRows && reader.Read())
                     {
                         up = new CrmInst();
@@ -413,7 +413,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllInstsSql, conn);
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     CrmInst po = new CrmInst();
@@ -479,7 +479,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllBrokerSql, conn);
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     BrokerInfoPo po = new BrokerInfoPo();
@@ -523,7 +523,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                 else
                 {
                     SQLiteCommand cmd = new SQLiteCommand(GetBrokerMaxDateSql, conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     while (reader.HasRows && reader.Read())
                     {
                         up = new BrokerInfoPo();
@@ -668,7 +668,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                 match = string.Format("%{0}%", match);
                 SQLiteCommand cmd = new SQLiteCommand(MatchBondsSql, conn);
                 cmd.Parameters.Add(new SQLiteParameter("@Match", match));
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     BondsInfoPo po = new BondsInfoPo();
@@ -717,7 +717,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllBondsSql, conn);
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     BondsInfoPo po = new BondsInfoPo();
@@ -801,7 +801,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                 else
                 {
                     SQLiteCommand cmd = new SQLiteCommand(GetMaxDateSql, conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     while (reader.HasRows && reader.Read())
                     {
                         up = new BondsInfoPo();
@@ -930,7 +930,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             try
             {
                 SQLiteCommand cmd = new SQLiteCommand(GetAllFundObjectivesSql, conn);
-                SQLiteDataReader reader = cmd.ExecuteReader();
+                using SQLiteDataReader reader = cmd.ExecuteReader();
                 while (reader.HasRows && reader.Read())
                 {
                     FundObjectivesInfo po = new FundObjectivesInfo();
@@ -972,7 +972,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
                 else
                 {
                     SQLiteCommand cmd = new SQLiteCommand(GetFundObjectivesMaxDateSql, conn);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
+                    using SQLiteDataReader reader = cmd.ExecuteReader();
                     while (reader.HasRows && reader.Read())
                     {
                         up = new FundObjectivesInfo();
