@@ -25,7 +25,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job3_OnlyClearNoticesFlaggedYAreBroadcast()
+        public void OnlyClearNoticesFlaggedYAreBroadcast()
         {
             int before = fx.BroadcastCount;
             CedaServer.Publish(ClearTopic, "{\"IsClear\":\"Y\"}");
@@ -39,7 +39,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job12_BusQueriesAnswerOtherPlugins()
+        public void BusQueriesAnswerOtherPlugins()
         {
             BondsSearchReplyPo bonds = BaseCEDASvr.Instance.SearchBonds(new BondsSearchRequestPo { PageNum = 2, PageSize = 30 });
             Assert.Equal(31, bonds.Total);
@@ -57,7 +57,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job13_SubscribeWithImageDeliversTheLastNoticeAndUnsubscribeStops()
+        public void SubscribeWithImageDeliversTheLastNoticeAndUnsubscribeStops()
         {
             IBaseCEDASvr svr = BaseCEDASvr.Instance;
             int before = fx.BroadcastCount;

@@ -25,7 +25,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job8_BrokerSearchesFindOnlyBrokersWithTermIdTwo()
+        public void BrokerSearchesFindOnlyBrokersWithTermIdTwo()
         {
             // BK3 (liuna) has term 2, BK2 (wanghao) has not.
             Assert.Equal(new[] { "BK3" }, Keys(dh.SearchBroker("liuna", ""), "Idb_key"));
@@ -53,7 +53,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job9_InstitutionSearchesFindBondInstitutions()
+        public void InstitutionSearchesFindBondInstitutions()
         {
             Assert.Equal(new[] { "IN1" }, Keys(dh.SearchInst("HXB")));
             Assert.Equal(new[] { "IN1", "IN2", "IN3" }, Keys(dh.SearchInst2("hx", 10)));
@@ -95,7 +95,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job10_ContactSearchesFindBncContacts()
+        public void ContactSearchesFindBncContacts()
         {
             Assert.Equal(new[] { "CT1" }, Keys(dh.SearchContact("hx", 10)));
             Assert.Equal(new[] { "CT1" }, Keys(dh.SearchContactByinstid("1", 10)));
@@ -105,7 +105,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job11_BondSearchGivesTenorsAndCachesIndexBonds()
+        public void BondSearchGivesTenorsAndCachesIndexBonds()
         {
             Assert.Equal("3Y", dh.SearchBond("250001").Single().RemaingingTime);
             Assert.Equal("2Y + 3Y", dh.SearchBond("250210").Single().RemaingingTime);

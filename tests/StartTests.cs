@@ -29,7 +29,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job1_CrmPluginRegistersBrokersInstitutionsAndContacts()
+        public void CrmPluginRegistersBrokersInstitutionsAndContacts()
         {
             Assert.Same(DataHandler.Instance.GetAllBrokerData(), fx.Table("CRM_Account"));
             Assert.Equal(new[] { "BK1", "BK2", "BK3", "BK4" }, Keys(fx.Table("CRM_Account"), "Idb_key"));
@@ -38,7 +38,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job2_BasePluginRegistersBondsAndFundObjectivesAndSubscribesClear()
+        public void BasePluginRegistersBondsAndFundObjectivesAndSubscribesClear()
         {
             Assert.Contains(((Dictionary<string, BondsInfoPo>)fx.Host.GetObject("Bond")).Values, b => b.BondID == "250001.IB");
             Assert.True(((ConcurrentDictionary<string, BondsInfoPo>)fx.Host.GetObject("BondByCode")).ContainsKey("250001.IB"));
@@ -50,7 +50,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job4_FreshStampLoadsFromSqliteAndNoStampRunsFullSync()
+        public void FreshStampLoadsFromSqliteAndNoStampRunsFullSync()
         {
             // Institutions had a fresh stamp and rows in SQLite; contacts had no stamp.
             List<string> insts = Keys(fx.Table("CRM_Inst"));
@@ -61,7 +61,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job5_FullSyncReplacesMemoryAndSqliteWithEveryPage()
+        public void FullSyncReplacesMemoryAndSqliteWithEveryPage()
         {
             List<string> contacts = Keys(fx.Table("CRM_Contact"));
             Assert.Equal(ServerContactCount, contacts.Count);
@@ -73,7 +73,7 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job6_StartFetchesOnlyBrokersChangedSinceTheNewestLocalTime()
+        public void StartFetchesOnlyBrokersChangedSinceTheNewestLocalTime()
         {
             DataTable brokers = fx.Table("CRM_Account");
             Assert.NotNull(brokers.Rows.Find("BK3"));
@@ -82,14 +82,14 @@ namespace RALMETEC.Data.Plugin.Tests
         }
 
         [Fact]
-        public void Job7_DailySyncBringsInServerChanges()
+        public void DailySyncBringsInServerChanges()
         {
             Assert.Contains("CT-DAILY", Keys(fx.Table("CRM_Contact")));
             Assert.False(DataHandler.Instance.GetAllBondDicByCode().ContainsKey("260024.IB"));
         }
 
         [Fact]
-        public void Job15_LocalDatabaseReplacesOlderVersionsAndListsLiveBonds()
+        public void LocalDatabaseReplacesOlderVersionsAndListsLiveBonds()
         {
             Assert.False(File.Exists("data/ralmetec_2.19.5.db"));
             Assert.True(File.Exists("data/ralmetec_2.20.5.db"));

@@ -11,7 +11,7 @@ namespace RALMETEC.Data.Plugin.Tests
     public class TenorTests
     {
         [Fact]
-        public void Job14_TenorTextAndCopy()
+        public void TenorTextAndCopy()
         {
             Assert.Equal("45D", RALMETECHelper.CalcLeftTenor(Day(0, 45)));
             Assert.Equal("3Y", RALMETECHelper.CalcTenor("", Day(3)));
