@@ -30,7 +30,7 @@ namespace RALMETEC.Data.Plugin.Utils
               DateTime now = DateTime.ParseExact(DateTimeEx.ServerTime.ToString(format), format, CultureInfo.CurrentCulture);
               DateTime dateTime = DateTime.ParseExact(date, format, CultureInfo.CurrentCulture);
               TimeSpan timeSpan = dateTime.Subtract(now);
-              int Days = timeSpan.Days;
+              int days = timeSpan.Days;
               int years = dateTime.Year - now.Year;
               // Compare month-day as MMdd strings to tell whether the anniversary has been reached
               // this year.
@@ -41,7 +41,7 @@ namespace RALMETEC.Data.Plugin.Utils
                 if (day.CompareTo(nowday) == 0)
                   return "0D";
                 if (day.CompareTo(nowday) > 0)
-                  return Days.ToString() + "D";
+                  return days.ToString() + "D";
               }
               else if (years > 0)
               {
@@ -55,14 +55,14 @@ namespace RALMETEC.Data.Plugin.Utils
                   years--;
                 }
                 timeSpan = dateTime.Subtract(now);
-                Days = timeSpan.Days;
+                days = timeSpan.Days;
                 // Remainder days over the target year's length, e.g. 73 days in a 365-day year
                 // gives 0.20.
-                double d = (double) Days / (DateTime.IsLeapYear(dateTime.Year) ? 366.0 : 365.0);
+                double d = days / (DateTime.IsLeapYear(dateTime.Year) ? 366.0 : 365.0);
                 d = Math.Round(d, 2);
                 if (years == 0)
-                  return Days.ToString() + "D";
-                d += (double) years;
+                  return days.ToString() + "D";
+                d += years;
                 return d.ToString("#0.00") + "Y";
               }
             }
@@ -80,20 +80,20 @@ namespace RALMETEC.Data.Plugin.Utils
         {
             string format = "yyyyMMdd";
             string str = string.Empty;
-            string OptionDate = bond.OptionDate.ToString() ?? "";
+            string optionDate = bond.OptionDate.ToString() ?? "";
             if (!string.IsNullOrEmpty(bond.OptionType) && bond.OptionType.Equals("ETS"))
             {
               str = RALMETECHelper.CalcTenor(string.Empty, bond.MaturityDate);
-              str = string.Format("{0} + N", (object) str);
+              str = string.Format("{0} + N", str);
             }
-            else if (!string.IsNullOrEmpty(OptionDate))
+            else if (!string.IsNullOrEmpty(optionDate))
             {
               // Compares yyyyMMdd strings; a non-future option date (today counts as future) falls
               // back to maturity.
-              if ((DateTime.ParseExact(DateTimeEx.ServerTime.ToString(format), format, CultureInfo.CurrentCulture).ToString(format).CompareTo(OptionDate) > 0 ? 0 : 1) != 0)
+              if (DateTimeEx.ServerTime.ToString(format).CompareTo(optionDate) <= 0)
               {
-                str = RALMETECHelper.CalcTenor(string.Empty, OptionDate);
-                str = string.Format("{0} + {1}", (object) str, (object) RALMETECHelper.CalcTenor(OptionDate, bond.MaturityDate));
+                str = RALMETECHelper.CalcTenor(string.Empty, optionDate);
+                str = string.Format("{0} + {1}", str, RALMETECHelper.CalcTenor(optionDate, bond.MaturityDate));
               }
               else
                 str = RALMETECHelper.CalcTenor(string.Empty, bond.MaturityDate);
@@ -112,39 +112,39 @@ namespace RALMETEC.Data.Plugin.Utils
             try
             {
               string format = "yyyyMMdd";
-              DateTime dateTime2 = !string.IsNullOrEmpty(start) ? DateTime.ParseExact(start, format, CultureInfo.CurrentCulture) : DateTime.ParseExact(DateTimeEx.ServerTime.ToString(format), format, CultureInfo.CurrentCulture);
-              DateTime dateTime3 = DateTime.ParseExact(end, format, CultureInfo.CurrentCulture);
-              TimeSpan timeSpan = dateTime3.Subtract(dateTime2);
-              int Days = timeSpan.Days;
-              int years = dateTime3.Year - dateTime2.Year;
-              string nowday = string.Format("{0:yyyyMMdd}", (object) dateTime2).Substring(4, 4);
+              DateTime startDate = !string.IsNullOrEmpty(start) ? DateTime.ParseExact(start, format, CultureInfo.CurrentCulture) : DateTime.ParseExact(DateTimeEx.ServerTime.ToString(format), format, CultureInfo.CurrentCulture);
+              DateTime endDate = DateTime.ParseExact(end, format, CultureInfo.CurrentCulture);
+              TimeSpan timeSpan = endDate.Subtract(startDate);
+              int days = timeSpan.Days;
+              int years = endDate.Year - startDate.Year;
+              string nowday = string.Format("{0:yyyyMMdd}", startDate).Substring(4, 4);
               string day = end.Substring(4, 4);
               if (years == 0)
               {
                 if (day.CompareTo(nowday) == 0)
                   return "0D";
                 if (day.CompareTo(nowday) > 0)
-                  return Days.ToString() + "D";
+                  return days.ToString() + "D";
               }
               else if (years > 0)
               {
                 if (day.CompareTo(nowday) >= 0)
-                  dateTime2 = dateTime2.AddYears(years);
+                  startDate = startDate.AddYears(years);
                 else
                 {
-                  dateTime2 = dateTime2.AddYears(years - 1);
+                  startDate = startDate.AddYears(years - 1);
                   years--;
                 }
-                timeSpan = dateTime3.Subtract(dateTime2);
-                Days = timeSpan.Days;
-                double d = (double) Days / (DateTime.IsLeapYear(dateTime3.Year) ? 366.0 : 365.0);
+                timeSpan = endDate.Subtract(startDate);
+                days = timeSpan.Days;
+                double d = days / (DateTime.IsLeapYear(endDate.Year) ? 366.0 : 365.0);
                 d = Math.Round(d, 2);
                 if (years == 0)
-                  return Days.ToString() + "D";
+                  return days.ToString() + "D";
                 // A remainder rounding to 0.00 is shown as whole years only.
                 if (d == 0.0)
                   return years.ToString() + "Y";
-                d += (double) years;
+                d += years;
                 if (d % 1.0 == 0.0)
                   return d.ToString() + "Y";
                 return d.ToString("#0.00") + "Y";
