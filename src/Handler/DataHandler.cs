@@ -41,9 +41,6 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         private bool IsSearching = false;
 
-        private int maxCount = 0;
-
-        private int pageNum = 0;
         private int PageSize = 2000;
 
         /// <summary>
@@ -92,7 +89,6 @@ namespace RALMETEC.Data.Plugin.Handler
         /// them by position.
         /// </summary>
         private readonly DataTable dtInst = new System.Data.DataTable();
-        private readonly DataTable dtContactInst = new System.Data.DataTable();
 
         public static DataHandler Instance
         {
@@ -563,8 +559,6 @@ namespace RALMETEC.Data.Plugin.Handler
 
             // The date tracking above runs before this filter, so bonds excluded by goodstype
             // still advance the newest dates.
-            bool hasContain = false;
-
             if (string.IsNullOrEmpty(i.goodstype) || !IsContain(i.goodstype)) return false;
 
             // The tenor is derived once, here, before the bond enters the caches.
@@ -580,11 +574,9 @@ namespace RALMETEC.Data.Plugin.Handler
             {
                 if (bondKeyDic.TryGetValue(keyname, out result))
                 {
-                    Stopwatch sw = Stopwatch.StartNew();
                     ConstIndex.RemoveBondById(result.BondID);
                     bondDic.Remove(GetBondKey(result));
                     bondDicByCode.TryRemove(result.BondID, out result);
-                    sw.Stop();
                 }
             }
 
@@ -597,7 +589,7 @@ namespace RALMETEC.Data.Plugin.Handler
             {
                 return i;
             });
-            return hasContain;
+            return false;
         }
 
         /// <summary>
@@ -686,7 +678,7 @@ namespace RALMETEC.Data.Plugin.Handler
 
                         // In a full sync, rows go to memory first and then to SQLite, since the
                         // tables were just emptied.
-                        if (data != null && data.datas != null && data.datas.Count > 0)
+                        if (data.datas != null && data.datas.Count > 0)
                         {
                             foreach (BondsInfoPo bondsInfo in data.datas)
                             {
@@ -724,7 +716,7 @@ namespace RALMETEC.Data.Plugin.Handler
                 int maxCount = res.Total;
                 // Switches to a full sync when the server reports IsAll == 0, when no local dates
                 // exist, or when the stored time has expired.
-                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.BondListInfoModifyDate) && string.IsNullOrWhiteSpace(req.BondModifyDate)) || IsAllUpdate(BondDataDBTime)))
+                if ((res.IsAll.HasValue && res.IsAll.Value == 0) || ((string.IsNullOrWhiteSpace(req.BondListInfoModifyDate) && string.IsNullOrWhiteSpace(req.BondModifyDate)) || IsAllUpdate(BondDataDBTime)))
                 {
                     LogHelper.Debug("Start get all bond data.");
                     SyncBond();
@@ -736,10 +728,6 @@ namespace RALMETEC.Data.Plugin.Handler
                 if (maxCount > 0)
                 {
                     resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                }
-                else
-                {
-                    resTotalSize = 0;
                 }
 
                 for (int i = 0; i < resTotalSize; i++)
@@ -755,7 +743,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         continue;
                     }
 
-                    if (data != null && data.datas != null && data.datas.Count > 0)
+                    if (data.datas != null && data.datas.Count > 0)
                     {
                         // In incremental mode, rows are written to SQLite before memory, so a
                         // crash mid-page still leaves the database ahead of the next change query.
@@ -936,7 +924,7 @@ namespace RALMETEC.Data.Plugin.Handler
                             continue;
                         }
 
-                        if (data != null && data.Datas != null && data.Datas.Count > 0)
+                        if (data.Datas != null && data.Datas.Count > 0)
                         {
                             foreach (CrmContact crmContact in data.Datas)
                             {
@@ -972,7 +960,7 @@ namespace RALMETEC.Data.Plugin.Handler
             {
                 // Falls back to a full sync when the server reports IsAll == 0, when there is no
                 // local update time, or when the stored time has expired.
-                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.UpdateTime) || IsAllUpdate(ContactDataDBTime))))
+                if ((res.IsAll.HasValue && res.IsAll.Value == 0) || (string.IsNullOrWhiteSpace(req.UpdateTime) || IsAllUpdate(ContactDataDBTime)))
                 {
                     LogHelper.Debug("Start get all contact data.");
                     SyncContact();
@@ -984,10 +972,6 @@ namespace RALMETEC.Data.Plugin.Handler
                 if (maxCount > 0)
                 {
                     resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                }
-                else
-                {
-                    resTotalSize = 0;
                 }
                 for (int i = 0; i < resTotalSize; i++)
                 {
@@ -1002,7 +986,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         continue;
                     }
 
-                    if (data != null && data.Datas != null && data.Datas.Count > 0)
+                    if (data.Datas != null && data.Datas.Count > 0)
                     {
                         SqliteManager.Instance.InsertConyact(data.Datas);
 
@@ -1286,7 +1270,7 @@ namespace RALMETEC.Data.Plugin.Handler
                             continue;
                         }
 
-                        if (data != null && data.Datas != null && data.Datas.Count > 0)
+                        if (data.Datas != null && data.Datas.Count > 0)
                         {
                             foreach (CrmInst crmInst in data.Datas)
                             {
@@ -1320,7 +1304,7 @@ namespace RALMETEC.Data.Plugin.Handler
             var res = CRMCEDASvr.Instance.SearchCRMinst(req);
             if (res != null && "0000".Equals(res.Code))
             {
-                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.UpdateTime) || IsAllUpdate(InstDataDBTime))))
+                if ((res.IsAll.HasValue && res.IsAll.Value == 0) || (string.IsNullOrWhiteSpace(req.UpdateTime) || IsAllUpdate(InstDataDBTime)))
                 {
                     LogHelper.Debug("Start get all isnt data.");
 
@@ -1333,10 +1317,6 @@ namespace RALMETEC.Data.Plugin.Handler
                 if (maxCount > 0)
                 {
                     resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                }
-                else
-                {
-                    resTotalSize = 0;
                 }
                 for (int i = 0; i < resTotalSize; i++)
                 {
@@ -1351,7 +1331,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         continue;
                     }
 
-                    if (data != null && data.Datas != null && data.Datas.Count > 0)
+                    if (data.Datas != null && data.Datas.Count > 0)
                     {
                         SqliteManager.Instance.InsertInst(data.Datas);
 
@@ -1426,7 +1406,7 @@ namespace RALMETEC.Data.Plugin.Handler
                 var rows = dtInst.Select(string.Format("taglist like '%BOND%' and (shortnamecn = '{0}'  or pinyin = '{0}')", EscapeFilterValue(condition))).Take(resultNum);
                 if (rows.Count() == 0)
                 {
-                    rows = dtInst.Select(string.Format("taglist like '%BOND%' and (shortnamecn like '%{0}%'  or pinyin like '%{0}%')", EscapeLikeValue(condition))).Take(resultNum); ;
+                    rows = dtInst.Select(string.Format("taglist like '%BOND%' and (shortnamecn like '%{0}%'  or pinyin like '%{0}%')", EscapeLikeValue(condition))).Take(resultNum);
                 }
 
                 foreach (DataRow dataRow in rows)
@@ -1697,10 +1677,6 @@ namespace RALMETEC.Data.Plugin.Handler
                 {
                     resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
-                else
-                {
-                    resTotalSize = 0;
-                }
 
                 for (int i = 0; i < resTotalSize; i++)
                 {
@@ -1715,7 +1691,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         continue;
                     }
 
-                    if (data != null && data.Datas != null && data.Datas.Count > 0)
+                    if (data.Datas != null && data.Datas.Count > 0)
                     {
                         SqliteManager.Instance.InsertBroker(data.Datas);
                         foreach (BrokerInfoPo brokerInfoPo in data.Datas)
@@ -1765,7 +1741,7 @@ namespace RALMETEC.Data.Plugin.Handler
                             i--;
                             continue;
                         }
-                        if (data != null && data.Datas != null && data.Datas.Count > 0)
+                        if (data.Datas != null && data.Datas.Count > 0)
                         {
                             foreach (BrokerInfoPo brokerInfoPo in data.Datas)
                             {
@@ -1967,7 +1943,7 @@ namespace RALMETEC.Data.Plugin.Handler
                 int maxCount = res.Total;
                 // Full sync when the server reports IsAll == 0, when there is no local modify
                 // date, or when the stored time has expired.
-                if (res.IsAll.HasValue && ((res.IsAll.HasValue && res.IsAll.Value == 0)) || ((string.IsNullOrWhiteSpace(req.modifyDate) || IsAllUpdate(FundObjectivesDataDBTime))))
+                if ((res.IsAll.HasValue && res.IsAll.Value == 0) || (string.IsNullOrWhiteSpace(req.modifyDate) || IsAllUpdate(FundObjectivesDataDBTime)))
                 {
                     LogHelper.Debug("Start get all bond data.");
                     SyncFundObjectives();
@@ -1978,10 +1954,6 @@ namespace RALMETEC.Data.Plugin.Handler
                 if (maxCount > 0)
                 {
                     resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                }
-                else
-                {
-                    resTotalSize = 0;
                 }
 
                 for (int i = 0; i < resTotalSize; i++)
@@ -1996,7 +1968,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         i--;
                         continue;
                     }
-                    if (data != null && data.datas != null && data.datas.Count > 0)
+                    if (data.datas != null && data.datas.Count > 0)
                     {
                         SqliteManager.Instance.InsertFundObjectives(data.datas);
                         foreach (FundObjectivesInfo goods in data.datas)
@@ -2049,7 +2021,7 @@ namespace RALMETEC.Data.Plugin.Handler
                             i--;
                             continue;
                         }
-                        if (data != null && data.datas != null && data.datas.Count > 0)
+                        if (data.datas != null && data.datas.Count > 0)
                         {
                             foreach (FundObjectivesInfo fundObjectivesInfo in data.datas)
                             {
