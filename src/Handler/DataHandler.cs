@@ -30,7 +30,7 @@ namespace RALMETEC.Data.Plugin.Handler
         /// Single shared instance; the constructor is private, so every caller goes through
         /// Instance.
         /// </summary>
-        private static DataHandler brokerHandler = new DataHandler();
+        private static DataHandler instance = new DataHandler();
         /// <summary>
         /// Only read by the refresh loop in Start; nothing shown sets it to false.
         /// </summary>
@@ -64,21 +64,21 @@ namespace RALMETEC.Data.Plugin.Handler
         /// Not a real bond. It carries the newest BondListInfoModifyDate and BondModifyDate seen by
         /// AddBondRow.
         /// </summary>
-        private BondsInfoPo _bonds = new BondsInfoPo();
+        private BondsInfoPo _newestModifyDates = new BondsInfoPo();
 
-        public BondsInfoPo BondsInfo => _bonds;
+        public BondsInfoPo BondsInfo => _newestModifyDates;
 
         /// <summary>
         /// Reentry flag for the fund-objectives refresh only, kept apart from IsSearching so it
         /// never blocks the other refreshes.
         /// </summary>
-        private bool _isFundObjectivesing = false;
+        private bool _isSearchingFundObjectives = false;
 
         /// <summary>
-        /// Broker table. Its columns are created in InitData, and AddRow writes them by position,
-        /// so the two must keep the same column order.
+        /// Broker table. Its columns are created in InitBrokerData, and AddBrokerRow writes them by
+        /// position, so the two must keep the same column order.
         /// </summary>
-        private readonly DataTable dt = new System.Data.DataTable();
+        private readonly DataTable dtBroker = new System.Data.DataTable();
         /// <summary>
         /// Contact table. Its columns are created in InitContactDataTable, and AddContactRow writes
         /// them by position.
@@ -94,7 +94,7 @@ namespace RALMETEC.Data.Plugin.Handler
         {
             get
             {
-                return brokerHandler;
+                return instance;
             }
         }
 
@@ -116,7 +116,7 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         public void Start()
         {
-            InitData();
+            InitBrokerData();
             SearchBroker();
             ThreadPool.QueueUserWorkItem((o) =>
             {
@@ -180,46 +180,46 @@ namespace RALMETEC.Data.Plugin.Handler
         }
 
         /// <summary>
-        /// Decides between loading local data (action) and a full sync (act). The decision uses the
-        /// time stored under the given INI key.
+        /// Decides between loading local data (loadLocal) and a full sync (fullSync). The decision
+        /// uses the time stored under the given INI key.
         /// </summary>
-        private void UpdateBaseData(string BrokerDataDBTime, Action act, Action action)
+        private void UpdateBaseData(string dataDBTime, Action fullSync, Action loadLocal)
         {
             try
             {
                 DateTime dateTime = DateTime.Now;
-                string strUpdateTime = IniFileHelper.ReadValue(DataDB, BrokerDataDBTime);
+                string strUpdateTime = IniFileHelper.ReadValue(DataDB, dataDBTime);
                 // Local data is used when the stored time parses and is at most 24 hours old. For
                 // example, a stamp from 09:00 yesterday read at 08:00 today is 23 hours old, so
                 // only the local load runs. A missing or unparsable stamp forces a full sync.
                 if (!string.IsNullOrWhiteSpace(strUpdateTime) && DateTime.TryParse(strUpdateTime, out var lastupdateTime) && dateTime.AddHours(-24) <= lastupdateTime)
                 {
-                    LogHelper.Debug($"{BrokerDataDBTime} 距离上次更新不足24小时不更新");
+                    LogHelper.Debug($"{dataDBTime} 距离上次更新不足24小时不更新");
                     // Bonds are loaded from SQLite only when bond loading is enabled. The
                     // full-sync branch below has no such check.
-                    if (BrokerDataDBTime == "BondDataDBTime")
+                    if (dataDBTime == BondDataDBTime)
                     {
-                        if (LoadConfig.LoadBond && action != null)
+                        if (LoadConfig.LoadBond && loadLocal != null)
                         {
-                            action.Invoke();
+                            loadLocal.Invoke();
                         }
                     }
                     else
                     {
-                        action?.Invoke();
+                        loadLocal?.Invoke();
                     }
                 }
                 else
                 {
-                    LogHelper.Debug($"{BrokerDataDBTime} 开始全量更新 .");
+                    LogHelper.Debug($"{dataDBTime} 开始全量更新 .");
                     // A full sync writes a new timestamp when it finishes, so the next start
                     // within 24 hours loads locally.
-                    act?.Invoke();
+                    fullSync?.Invoke();
                 }
             }
             catch (Exception ex)
             {
-                LogHelper.Debug($"{BrokerDataDBTime} 更新异常.");
+                LogHelper.Debug($"{dataDBTime} 更新异常.");
                 LogHelper.Error(ex);
             }
         }
@@ -518,43 +518,43 @@ namespace RALMETEC.Data.Plugin.Handler
         {
             // Keeps the newest modify dates. If the stored date is non-blank but unparsable, it is
             // never advanced.
-            if (!string.IsNullOrWhiteSpace(_bonds.BondListInfoModifyDate))
+            if (!string.IsNullOrWhiteSpace(_newestModifyDates.BondListInfoModifyDate))
             {
-                DateTime time;
-                if (DateTime.TryParse(_bonds.BondListInfoModifyDate, out time))
+                DateTime newestListDate;
+                if (DateTime.TryParse(_newestModifyDates.BondListInfoModifyDate, out newestListDate))
                 {
-                    DateTime time2;
-                    if (DateTime.TryParse(i.BondListInfoModifyDate, out time2))
+                    DateTime listDate;
+                    if (DateTime.TryParse(i.BondListInfoModifyDate, out listDate))
                     {
-                        if (time < time2)
+                        if (newestListDate < listDate)
                         {
-                            _bonds.BondListInfoModifyDate = i.BondListInfoModifyDate;
+                            _newestModifyDates.BondListInfoModifyDate = i.BondListInfoModifyDate;
                         }
                     }
                 }
             }
             else
             {
-                _bonds.BondListInfoModifyDate = i.BondListInfoModifyDate;
+                _newestModifyDates.BondListInfoModifyDate = i.BondListInfoModifyDate;
             }
-            if (!string.IsNullOrWhiteSpace(_bonds.BondModifyDate))
+            if (!string.IsNullOrWhiteSpace(_newestModifyDates.BondModifyDate))
             {
-                DateTime time3;
-                if (DateTime.TryParse(_bonds.BondModifyDate, out time3))
+                DateTime newestModifyDate;
+                if (DateTime.TryParse(_newestModifyDates.BondModifyDate, out newestModifyDate))
                 {
-                    DateTime time4;
-                    if (DateTime.TryParse(i.BondModifyDate, out time4))
+                    DateTime modifyDate;
+                    if (DateTime.TryParse(i.BondModifyDate, out modifyDate))
                     {
-                        if (time3 < time4)
+                        if (newestModifyDate < modifyDate)
                         {
-                            _bonds.BondModifyDate = i.BondModifyDate;
+                            _newestModifyDates.BondModifyDate = i.BondModifyDate;
                         }
                     }
                 }
             }
             else
             {
-                _bonds.BondModifyDate = i.BondModifyDate;
+                _newestModifyDates.BondModifyDate = i.BondModifyDate;
             }
 
             // The date tracking above runs before this filter, so bonds excluded by goodstype
@@ -660,8 +660,8 @@ namespace RALMETEC.Data.Plugin.Handler
 
                     // Ceiling division into pages of PageSize. 4001 bonds with PageSize 2000 give
                     // 3 pages; 4000 give 2.
-                    int resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                    for (int i = 0; i < resTotalSize; i++)
+                    int pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    for (int i = 0; i < pageCount; i++)
                     {
                         req.PageNum = (i + 1);
                         req.PageSize = PageSize;
@@ -722,15 +722,15 @@ namespace RALMETEC.Data.Plugin.Handler
                     SyncBond();
                     return;
                 }
-                // resTotalSize stays 0 when nothing has changed, so the loop below fetches no
+                // pageCount stays 0 when nothing has changed, so the loop below fetches no
                 // pages.
-                int resTotalSize = 0;
+                int pageCount = 0;
                 if (maxCount > 0)
                 {
-                    resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
 
-                for (int i = 0; i < resTotalSize; i++)
+                for (int i = 0; i < pageCount; i++)
                 {
                     req.PageNum = (i + 1);
                     req.PageSize = PageSize;
@@ -910,8 +910,8 @@ namespace RALMETEC.Data.Plugin.Handler
                     SqliteManager.Instance.DeleteContact();
 
                     LogHelper.Debug("Start sync contact: reply count:" + maxCount.ToString() + ", db count:" + dtContact.Rows.Count.ToString());
-                    int resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                    for (int i = 0; i < resTotalSize; i++)
+                    int pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    for (int i = 0; i < pageCount; i++)
                     {
                         req.PageIndex = (i + 1);
                         req.PageSize = PageSize;
@@ -968,12 +968,12 @@ namespace RALMETEC.Data.Plugin.Handler
                     return;
                 }
                 int maxCount = res.totalSize;
-                int resTotalSize = 0;
+                int pageCount = 0;
                 if (maxCount > 0)
                 {
-                    resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
-                for (int i = 0; i < resTotalSize; i++)
+                for (int i = 0; i < pageCount; i++)
                 {
                     req.PageIndex = (i + 1);
                     req.PageSize = PageSize;
@@ -990,9 +990,9 @@ namespace RALMETEC.Data.Plugin.Handler
                     {
                         SqliteManager.Instance.InsertConyact(data.Datas);
 
-                        foreach (CrmContact crmInst in data.Datas)
+                        foreach (CrmContact crmContact in data.Datas)
                         {
-                            AddContactRow(crmInst);
+                            AddContactRow(crmContact);
                         }
                     }
                 }
@@ -1256,8 +1256,8 @@ namespace RALMETEC.Data.Plugin.Handler
                     SqliteManager.Instance.DeleteInst();
 
                     LogHelper.Debug("Start sync insts: reply count:" + maxCount.ToString() + ", db count:" + dtInst.Rows.Count.ToString());
-                    int resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                    for (int i = 0; i < resTotalSize; i++)
+                    int pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    for (int i = 0; i < pageCount; i++)
                     {
                         req.PageIndex = (i + 1);
                         req.PageSize = PageSize;
@@ -1313,12 +1313,12 @@ namespace RALMETEC.Data.Plugin.Handler
                     return;
                 }
                 int maxCount = res.totalSize;
-                int resTotalSize = 0;
+                int pageCount = 0;
                 if (maxCount > 0)
                 {
-                    resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
-                for (int i = 0; i < resTotalSize; i++)
+                for (int i = 0; i < pageCount; i++)
                 {
                     req.PageIndex = (i + 1);
                     req.PageSize = PageSize;
@@ -1509,36 +1509,36 @@ namespace RALMETEC.Data.Plugin.Handler
 
         public DataTable GetAllBrokerData()
         {
-            return dt;
+            return dtBroker;
         }
 
         /// <summary>
         /// Builds the broker columns and loads brokers from SQLite only. Remote refreshing is left
         /// to SearchBroker.
         /// </summary>
-        private void InitData()
+        private void InitBrokerData()
         {
             try
             {
-                dt.Columns.Add(new DataColumn("Idb_key", typeof(String)));
-                dt.Columns.Add(new DataColumn("AccountId", typeof(String)));
-                dt.Columns.Add(new DataColumn("Account", typeof(String)));
-                dt.Columns.Add(new DataColumn("AccountName", typeof(String)));
-                dt.Columns.Add(new DataColumn("UpdateTime", typeof(String)));
-                dt.Columns.Add(new DataColumn("PinYin", typeof(String)));
-                dt.Columns.Add(new DataColumn("Term_ids", typeof(String)));
-                dt.Columns.Add(new DataColumn("SerialNumber", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("Idb_key", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("AccountId", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("Account", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("AccountName", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("UpdateTime", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("PinYin", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("Term_ids", typeof(String)));
+                dtBroker.Columns.Add(new DataColumn("SerialNumber", typeof(String)));
 
-                // Idb_key is the primary key used by AddRow for upserts.
-                dt.PrimaryKey = new DataColumn[] { dt.Columns["Idb_key"] };
-                dt.DefaultView.Sort = "Idb_key ASC";
+                // Idb_key is the primary key used by AddBrokerRow for upserts.
+                dtBroker.PrimaryKey = new DataColumn[] { dtBroker.Columns["Idb_key"] };
+                dtBroker.DefaultView.Sort = "Idb_key ASC";
 
                 List<BrokerInfoPo> allBroker = SqliteManager.Instance.GetAllBroker();
                 if (allBroker != null && allBroker.Count > 0)
                 {
                     foreach (BrokerInfoPo brokerInfoPo in allBroker)
                     {
-                        AddRow(brokerInfoPo);
+                        AddBrokerRow(brokerInfoPo);
                     }
                 }
             }
@@ -1551,16 +1551,16 @@ namespace RALMETEC.Data.Plugin.Handler
         /// <summary>
         /// Upsert by Idb_key under the table lock. Term_ids is stored as names, not codes.
         /// </summary>
-        private bool AddRow(BrokerInfoPo i)
+        private bool AddBrokerRow(BrokerInfoPo i)
         {
             bool hasContain = false;
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
-                DataRow innerRow = dt.NewRow();
-                if (dt.Rows.Contains(i.Idb_key))
+                DataRow innerRow = dtBroker.NewRow();
+                if (dtBroker.Rows.Contains(i.Idb_key))
                 {
                     hasContain = true;
-                    innerRow = dt.Rows.Find(i.Idb_key);
+                    innerRow = dtBroker.Rows.Find(i.Idb_key);
                 }
                 innerRow[0] = i.Idb_key;
                 innerRow[1] = i.AccountId;
@@ -1570,9 +1570,9 @@ namespace RALMETEC.Data.Plugin.Handler
                 innerRow[5] = i.PinYin;
                 innerRow[6] = TermIdsToName(i.Term_ids);
                 innerRow[7] = i.SerialNumber;
-                if (!dt.Rows.Contains(i.Idb_key))
+                if (!dtBroker.Rows.Contains(i.Idb_key))
                 {
-                    dt.Rows.Add(innerRow);
+                    dtBroker.Rows.Add(innerRow);
                 }
             }
             return hasContain;
@@ -1672,13 +1672,13 @@ namespace RALMETEC.Data.Plugin.Handler
                 }
 
                 int maxCount = res.TotalSize;
-                int resTotalSize = 0;
+                int pageCount = 0;
                 if (maxCount > 0)
                 {
-                    resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
 
-                for (int i = 0; i < resTotalSize; i++)
+                for (int i = 0; i < pageCount; i++)
                 {
                     req.PageIndex = (i + 1);
                     req.PageSize = PageSize;
@@ -1696,7 +1696,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         SqliteManager.Instance.InsertBroker(data.Datas);
                         foreach (BrokerInfoPo brokerInfoPo in data.Datas)
                         {
-                            AddRow(brokerInfoPo);
+                            AddBrokerRow(brokerInfoPo);
                         }
                     }
                 }
@@ -1717,19 +1717,19 @@ namespace RALMETEC.Data.Plugin.Handler
             if (res != null && "0000".Equals(res.Code))
             {
                 int maxCount = res.TotalSize;
-                LogHelper.Debug("MaxCount:" + maxCount.ToString() + ", dt.Rows:" + dt.Rows.Count.ToString());
+                LogHelper.Debug("MaxCount:" + maxCount.ToString() + ", dtBroker.Rows:" + dtBroker.Rows.Count.ToString());
 
-                if (maxCount > 0 && maxCount != dt.Rows.Count)
+                if (maxCount > 0 && maxCount != dtBroker.Rows.Count)
                 {
                     LogHelper.Debug("Clear Broker datatable.");
-                    ClearDataTable(dt);
+                    ClearDataTable(dtBroker);
 
                     LogHelper.Debug("Clear Broker db.");
                     SqliteManager.Instance.DeleteBroker();
 
-                    LogHelper.Debug("Start sync broker: reply count:" + maxCount.ToString() + ", db count:" + dt.Rows.Count.ToString());
-                    int resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                    for (int i = 0; i < resTotalSize; i++)
+                    LogHelper.Debug("Start sync broker: reply count:" + maxCount.ToString() + ", db count:" + dtBroker.Rows.Count.ToString());
+                    int pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    for (int i = 0; i < pageCount; i++)
                     {
                         req.PageIndex = (i + 1);
                         req.PageSize = PageSize;
@@ -1745,7 +1745,7 @@ namespace RALMETEC.Data.Plugin.Handler
                         {
                             foreach (BrokerInfoPo brokerInfoPo in data.Datas)
                             {
-                                AddRow(brokerInfoPo);
+                                AddBrokerRow(brokerInfoPo);
                             }
                             SqliteManager.Instance.InsertBroker(data.Datas);
                         }
@@ -1761,12 +1761,12 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         public DataTable SearchBroker(string matchName, string filterName)
         {
-            DataTable dataTable = dt.Clone();
+            DataTable dataTable = dtBroker.Clone();
 
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%'  or PinYin like '%{0}%') and AccountName <> '{1}'", EscapeLikeValue(matchName), EscapeFilterValue(filterName))).Take(5))
+                    dtBroker.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%'  or PinYin like '%{0}%') and AccountName <> '{1}'", EscapeLikeValue(matchName), EscapeFilterValue(filterName))).Take(5))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1776,12 +1776,12 @@ namespace RALMETEC.Data.Plugin.Handler
 
         public DataTable SearchBroker2(string matchName, int resultNum)
         {
-            DataTable dataTable = dt.Clone();
+            DataTable dataTable = dtBroker.Clone();
 
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum))
+                    dtBroker.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1795,14 +1795,14 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         public DataTable SearchBroker3(string matchName, int resultNum)
         {
-            DataTable dataTable = dt.Clone();
+            DataTable dataTable = dtBroker.Clone();
 
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
-                var rows = dt.Select(string.Format("Term_ids like '%BNC%' and (Account = '{0}' or AccountName = '{0}' or PinYin = '{0}')", EscapeFilterValue(matchName))).Take(resultNum);
+                var rows = dtBroker.Select(string.Format("Term_ids like '%BNC%' and (Account = '{0}' or AccountName = '{0}' or PinYin = '{0}')", EscapeFilterValue(matchName))).Take(resultNum);
                 if (rows.Count() == 0)
                 {
-                    rows = dt.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum);
+                    rows = dtBroker.Select(string.Format("Term_ids like '%BNC%' and (Account like '%{0}%' or AccountName like '%{0}%' or PinYin like '%{0}%')", EscapeLikeValue(matchName))).Take(resultNum);
                 }
 
                 foreach (DataRow dataRow in rows)
@@ -1815,12 +1815,12 @@ namespace RALMETEC.Data.Plugin.Handler
 
         public DataTable SearchQuoteBroker(string matchName)
         {
-            DataTable dataTable = dt.Clone();
+            DataTable dataTable = dtBroker.Clone();
 
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%BNC%' and AccountName like '%{0}%'", EscapeLikeValue(matchName))).Take(10))
+                    dtBroker.Select(string.Format("Term_ids like '%BNC%' and AccountName like '%{0}%'", EscapeLikeValue(matchName))).Take(10))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1833,12 +1833,12 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         public DataTable SearchQuoteBrokerByAccount(string account)
         {
-            DataTable dataTable = dt.Clone();
+            DataTable dataTable = dtBroker.Clone();
 
-            lock (dt.Rows.SyncRoot)
+            lock (dtBroker.Rows.SyncRoot)
             {
                 foreach (DataRow dataRow in
-                    dt.Select(string.Format("Term_ids like '%BNC%' and Account = '{0}'", EscapeFilterValue(account))).Take(1))
+                    dtBroker.Select(string.Format("Term_ids like '%BNC%' and Account = '{0}'", EscapeFilterValue(account))).Take(1))
                 {
                     dataTable.ImportRow(dataRow);
                 }
@@ -1855,10 +1855,10 @@ namespace RALMETEC.Data.Plugin.Handler
         {
             try
             {
-                List<FundObjectivesInfo> allBond = SqliteManager.Instance.GetAllBondFundObjectives();
-                if (allBond != null && allBond.Count > 0)
+                List<FundObjectivesInfo> allFundObjectives = SqliteManager.Instance.GetAllBondFundObjectives();
+                if (allFundObjectives != null && allFundObjectives.Count > 0)
                 {
-                    foreach (var item in allBond)
+                    foreach (var item in allFundObjectives)
                     {
                         AddFundObjectivesInfoRow(item);
                     }
@@ -1902,11 +1902,11 @@ namespace RALMETEC.Data.Plugin.Handler
         /// </summary>
         private void SearchFundObjectives()
         {
-            if (_isFundObjectivesing)
+            if (_isSearchingFundObjectives)
             {
                 return;
             }
-            _isFundObjectivesing = true;
+            _isSearchingFundObjectives = true;
 
             try
             {
@@ -1918,7 +1918,7 @@ namespace RALMETEC.Data.Plugin.Handler
             }
             finally
             {
-                _isFundObjectivesing = false;
+                _isSearchingFundObjectives = false;
             }
         }
 
@@ -1950,13 +1950,13 @@ namespace RALMETEC.Data.Plugin.Handler
 
                     return;
                 }
-                int resTotalSize = 0;
+                int pageCount = 0;
                 if (maxCount > 0)
                 {
-                    resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
                 }
 
-                for (int i = 0; i < resTotalSize; i++)
+                for (int i = 0; i < pageCount; i++)
                 {
                     req.PageNum = (i + 1);
                     req.PageSize = PageSize;
@@ -1971,9 +1971,9 @@ namespace RALMETEC.Data.Plugin.Handler
                     if (data.datas != null && data.datas.Count > 0)
                     {
                         SqliteManager.Instance.InsertFundObjectives(data.datas);
-                        foreach (FundObjectivesInfo goods in data.datas)
+                        foreach (FundObjectivesInfo fundObjectivesInfo in data.datas)
                         {
-                            AddFundObjectivesInfoRow(goods);
+                            AddFundObjectivesInfoRow(fundObjectivesInfo);
                         }
                     }
                 }
@@ -2008,8 +2008,8 @@ namespace RALMETEC.Data.Plugin.Handler
 
                     LogHelper.Debug("Start sync FundObjectives: reply count:" + maxCount.ToString() + ", db count:" + bondDicFundObjectives.Count.ToString());
 
-                    int resTotalSize = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
-                    for (int i = 0; i < resTotalSize; i++)
+                    int pageCount = maxCount % PageSize == 0 ? maxCount / PageSize : maxCount / PageSize + 1;
+                    for (int i = 0; i < pageCount; i++)
                     {
                         req.PageNum = (i + 1);
                         req.PageSize = PageSize;
