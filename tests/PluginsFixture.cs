@@ -74,7 +74,7 @@ namespace RALMETEC.Data.Plugin.Tests
             // institutions with a fresh stamp, and a contact that the server no longer has.
             SqliteManager.Instance.InsertBroker(As<BrokerInfoPo>(sharedBrokers.Append(Broker("BK1", "zhangwei", "张伟", "zw", "1,2,33,99", T1))));
             SqliteManager.Instance.InsertInst(As<CrmInst>(sharedInsts.Append(Inst("IN-LOCAL", "本地机构", "bdjg", "BD", "BOND", null))));
-            SqliteManager.Instance.InsertConyact(As<CrmContact>(new[] { Contact("CT-STALE", "旧联系人", "jlxr", "1", "BNC") }));
+            SqliteManager.Instance.InsertContact(As<CrmContact>(new[] { Contact("CT-STALE", "旧联系人", "jlxr", "1", "BNC") }));
             string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             IniFileHelper.WriteValue("DataDB", "BrokerDataDBTime", now);
             IniFileHelper.WriteValue("DataDB", "InstDataDBTime", now);

@@ -930,7 +930,7 @@ namespace RALMETEC.Data.Plugin.Handler
                             {
                                 AddContactRow(crmContact);
                             }
-                            SqliteManager.Instance.InsertConyact(data.Datas);
+                            SqliteManager.Instance.InsertContact(data.Datas);
                         }
                     }
                 }
@@ -949,7 +949,7 @@ namespace RALMETEC.Data.Plugin.Handler
             req.PageIndex = 1;
             req.PageSize = 1;
 
-            CrmContact maxInfo = SqliteManager.Instance.GetConyactMaxDate();
+            CrmContact maxInfo = SqliteManager.Instance.GetContactMaxDate();
             if (maxInfo != null)
             {
                 req.UpdateTime = maxInfo.updatetime;
@@ -988,7 +988,7 @@ namespace RALMETEC.Data.Plugin.Handler
 
                     if (data.Datas != null && data.Datas.Count > 0)
                     {
-                        SqliteManager.Instance.InsertConyact(data.Datas);
+                        SqliteManager.Instance.InsertContact(data.Datas);
 
                         foreach (CrmContact crmContact in data.Datas)
                         {

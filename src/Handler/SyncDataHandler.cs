@@ -10,9 +10,9 @@ namespace RALMETEC.Data.Plugin.Handler
     /// </summary>
     public class SyncDataHandler
     {
-        private static SyncDataHandler syncDataHelper = new SyncDataHandler();
+        private static SyncDataHandler instance = new SyncDataHandler();
 
-        public static SyncDataHandler Instance => syncDataHelper;
+        public static SyncDataHandler Instance => instance;
 
         private SyncDataHandler() { }
 

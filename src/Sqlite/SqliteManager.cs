@@ -20,9 +20,6 @@ namespace RALMETEC.Data.Plugin.Sqlite
     /// </summary>
     public class SqliteManager
     {
-        //数据库位置
-        private const string dbFile = "./data/ralmetec_0.5.0.db";
-
         #region 债券-表结构和SQL数据
         /// <summary>
         /// BondID is UNIQUE and (BondKey, ListMarket) is the primary key. A REPLACE that conflicts
@@ -111,12 +108,12 @@ namespace RALMETEC.Data.Plugin.Sqlite
         /// Created in the static initializer, so the connection is opened and the tables are
         /// created on first access to the type.
         /// </summary>
-        private static SqliteManager sqliteHelper = new SqliteManager();
+        private static SqliteManager instance = new SqliteManager();
         public static SqliteManager Instance
         {
             get
             {
-                return sqliteHelper;
+                return instance;
             }
         }
         /// <summary>
@@ -144,7 +141,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
         }
         #region 联系人信息
         /// <summary>
-        /// Clears every contact row. It is meant for a full reload before InsertConyact. Errors are
+        /// Clears every contact row. It is meant for a full reload before InsertContact. Errors are
         /// logged, not thrown.
         /// </summary>
         public void DeleteContact()
@@ -167,7 +164,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
         /// Returns the latest contact update time, used as the starting point for an incremental
         /// fetch. It returns null when the lookup fails.
         /// </summary>
-        public CrmContact GetConyactMaxDate()
+        public CrmContact GetContactMaxDate()
         {
             CrmContact up = null;
             try
@@ -204,7 +201,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             }
             catch (Exception ex)
             {
-                LogHelper.Warn("can't get ConyactMaxDate," + ex.Message);
+                LogHelper.Warn("can't get ContactMaxDate," + ex.Message);
             }
             return up;
         }
@@ -214,7 +211,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
         /// disposing the transaction rolls the batch back and the error is only logged. An empty
         /// list commits nothing.
         /// </summary>
-        public void InsertConyact(List<CrmContact> list)
+        public void InsertContact(List<CrmContact> list)
         {
             try
             {
@@ -317,7 +314,7 @@ namespace RALMETEC.Data.Plugin.Sqlite
             }
         }
         /// <summary>
-        /// Same lookup order as GetConyactMaxDate: the in-memory institution data first, then
+        /// Same lookup order as GetContactMaxDate: the in-memory institution data first, then
         /// max(updatetime) from the table. It returns null only on failure.
         /// </summary>
         public CrmInst GetInstMaxDate()
