@@ -113,9 +113,8 @@ namespace RALMETEC.Data.Plugin.Ceda.Base
             AtsMsg<object> atsMsg = AtsMsgHelper.CreateAtsMessage<object>();
             if (msg != null)
             {
-                string bodyVaule = "";
+                string bodyValue = "";
                 bool isGzip = false;
-                String serializerType = "JSON";
                 // The gzip flag is read before the body because it decides whether the body is
                 // decompressed.
                 if (((MessageRecord)msg.MessageBody).haseField(KEY_ISZIP) != 0)
@@ -126,27 +125,23 @@ namespace RALMETEC.Data.Plugin.Ceda.Base
                 {
                     if (isGzip)
                     {
-                        bodyVaule = ((MessageRecord)msg.MessageBody).getGZIPString(KEY_BODY);
+                        bodyValue = ((MessageRecord)msg.MessageBody).getGZIPString(KEY_BODY);
                     }
                     else
                     {
-                        bodyVaule = ((MessageRecord)msg.MessageBody).getString(KEY_BODY);
+                        bodyValue = ((MessageRecord)msg.MessageBody).getString(KEY_BODY);
                     }
                 }
 
-                if (!string.IsNullOrEmpty(bodyVaule))
+                if (!string.IsNullOrEmpty(bodyValue))
                 {
-                    // serializerType is fixed to "JSON" here, so this branch is always taken.
-                    if (serializerType == "JSON" || serializerType == "JSONLIST")
+                    if (msg.Destination.Equals(this.Topic_Clear))
                     {
-                        if (msg.Destination.Equals(this.Topic_Clear))
-                        {
-                            atsMsg.Body = MsgHelper.Deserialize< ClearPo>(bodyVaule, MsgSerializerType.JSON);
-                        }
+                        atsMsg.Body = MsgHelper.Deserialize<ClearPo>(bodyValue, MsgSerializerType.JSON);
                     }
                 }
                 // Logs every message, including ones with an empty body.
-                LogHelper.Info("topic:{0}, body:{1}", msg.Destination, bodyVaule);
+                LogHelper.Info("topic:{0}, body:{1}", msg.Destination, bodyValue);
 
                 if (((MessageRecord)msg.MessageBody).haseField(KEY_SEND_TIME) != 0)
                 {
