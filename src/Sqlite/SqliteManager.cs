@@ -1,6 +1,5 @@
 using RALMETEC.Common.Model.Base;
 using RALMETEC.Data.Plugin.Handler;
-using RALMETEC.Data.Plugin.Model;
 using RALMETEC.Data.Plugin.Model.Base;
 using RALMETEC.Data.Plugin.Model.CRM;
 using RALMETEC.Data.Plugin.Utils;

@@ -5,7 +5,6 @@ using RALMETEC.Common.Model.Base;
 using RALMETEC.Data.Plugin.Model.Base;
 using RALMETEC.Frame.Utils;
 using System;
-using System.Linq;
 
 namespace RALMETEC.Data.Plugin.Ceda.Base
 {

@@ -1,11 +1,6 @@
 using Ats.Foundation.Message;
-using com.adaptiveMQ2.message;
-using RALMETEC.Common.Model.Base;
-using RALMETEC.Data.Plugin.Model.Base;
 using RALMETEC.Data.Plugin.Model.CRM;
 using RALMETEC.Frame.Utils;
-using System;
-using System.Linq;
 
 namespace RALMETEC.Data.Plugin.Ceda.CRM
 {

@@ -1,4 +1,3 @@
-using RALMETEC.Data.Plugin.Model.Base;
 using RALMETEC.Data.Plugin.Model.CRM;
 
 namespace RALMETEC.Data.Plugin.Ceda.CRM
