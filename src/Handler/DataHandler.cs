@@ -403,24 +403,24 @@ namespace RALMETEC.Data.Plugin.Handler
         /// <param name="bondId"></param>
         public static string RemoveBondIdSuffix(string bondId)
         {
-            string bondIdSuffix = string.Empty;
+            string bondIdWithoutSuffix;
             int dotIndex = bondId.IndexOf(".");
             if (dotIndex > 0)
             {
-                bondIdSuffix = bondId.Substring(0, dotIndex);
+                bondIdWithoutSuffix = bondId.Substring(0, dotIndex);
             }
             else
             {
-                bondIdSuffix = bondId;
+                bondIdWithoutSuffix = bondId;
             }
-            return bondIdSuffix;
+            return bondIdWithoutSuffix;
         }
 
         /// <summary>
         /// Files the bond under every 3-character fragment, lowercased. The inner map is keyed by
         /// BondID, so adding the same bond again replaces it rather than duplicating it.
         /// </summary>
-        private static void SetDicValue(string bondId, Dictionary<string, Dictionary<string, BondsInfoPo>> dic, BondsInfoPo bondsInfoPo, int len)
+        private static void SetDicValue(Dictionary<string, Dictionary<string, BondsInfoPo>> dic, BondsInfoPo bondsInfoPo, int len)
         {
             List<string> splits = GetSplits(bondsInfoPo, len);
             foreach (string str in splits)
@@ -447,15 +447,15 @@ namespace RALMETEC.Data.Plugin.Handler
             // Bonds whose goodstype is not among the user's Termids are never indexed.
             if (string.IsNullOrEmpty(bondsInfoPo.goodstype) || !IsContain(bondsInfoPo.goodstype)) return;
 
-            string bondIdSuffix = RemoveBondIdSuffix(bondsInfoPo.BondID);
+            string bondIdWithoutSuffix = RemoveBondIdSuffix(bondsInfoPo.BondID);
             // Ids without their suffix that are shorter than three characters get no
             // three-character entry.
-            if (bondIdSuffix.Length >= 3)
+            if (bondIdWithoutSuffix.Length >= 3)
             {
                 var bondDicThree = ConstIndex.BondIndexThree;
                 // Takes the last three characters of the id without its suffix. For
                 // "123456.SH-..." the suffix-free length is 6, so Substring(3, 3) gives "456".
-                var key = searchId.Substring(bondIdSuffix.Length - 3, 3);
+                var key = searchId.Substring(bondIdWithoutSuffix.Length - 3, 3);
                 if (!bondDicThree.TryGetValue(key, out var result))
                 {
                     bondDicThree[key] = new Dictionary<string, BondsInfoPo>() { { bondsInfoPo.BondID, bondsInfoPo } };
@@ -469,7 +469,7 @@ namespace RALMETEC.Data.Plugin.Handler
             // The fragment index needs at least three characters in the combined search id.
             if (searchId.Length >= 3)
             {
-                SetDicValue(searchId, ConstIndex.BondIndex, bondsInfoPo, 3);
+                SetDicValue(ConstIndex.BondIndex, bondsInfoPo, 3);
             }
         }
 
